@@ -1,0 +1,9 @@
+namespace jalmevio.Components
+{
+    public class _Imports
+    {
+        protected void Execute()
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace jalmevio
+{
+    public class Main
+    {
+    }
+}
