@@ -208,10 +208,11 @@ namespace jalmevio.DataLayer
             {
                 case enmDBType.MSSQL:
                 case enmDBType.MSSQLLite:
-                    return $"SELECT" + (top == null ? "" : $" TOP ({top})")
+                    return $"SELECT" + (top == null || driver == enmDBType.MSSQLLite ? "" : $" TOP ({top})")
                         + $" {select} FROM {MaskTable(tableName, driver)}"
                         + (filter == null ? "" : " WHERE ") + filter
-                        + (orderby == null ? "" : " ORDER BY ") + orderby;
+                        + (orderby == null ? "" : " ORDER BY ") + orderby
+                        + (top == null || driver == enmDBType.MSSQL ? "" : $" LIMIT {top}");
                 default:
                     throw new ArgumentException("wrong driver");
             }

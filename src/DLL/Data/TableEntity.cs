@@ -1,4 +1,3 @@
-using jalmevio.AoW;
 using jalmevio.DataLayer;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel;

@@ -523,7 +523,7 @@ namespace jalmevio.DataLayer
             await SetSetting("License", license);
         }
 
-        public async Task<(string privatekey, string publickey)> GetKeys()
+        public async Task<(string privateKey, string publicKey)> GetKeys()
         {
             var keys = await GetSetting("Keys");
             if (keys == null)

@@ -4,8 +4,6 @@ using System.Linq;
 using jalmevio.Components.Generic;
 using jalmevio.Components.ViewModel;
 using jalmevio.Data.Database;
-using jalmevio.Generic;
-using jalmevio.Receiver;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

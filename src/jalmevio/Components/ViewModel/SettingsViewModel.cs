@@ -5,7 +5,7 @@ using System.Text.Json;
 using jalmevio.BusinessLayer;
 using jalmevio.Components.Pages;
 using jalmevio.Data;
-using jalmevio.Infor;
+using DataTable = jalmevio.Data.DataTable;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Configuration;
@@ -182,9 +182,11 @@ public class SettingsViewModel(
         }
     }
 
+    public static string DbSettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "torbelix/jalmevio");
+
     private void ModifyDbSettings()
     {
-        var folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "torbelix/jalmevio");
+        var folderPath = DbSettingsFolder;
         var jsonFilePath = Path.Combine(folderPath, "dbsettings.json");
 
         if (!Directory.Exists(folderPath))

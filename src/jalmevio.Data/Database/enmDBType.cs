@@ -1,0 +1,7 @@
+namespace jalmevio.Data;
+
+public enum enmDBType
+{
+	MSSQL,
+	MSSQLLite,
+}
