@@ -44,7 +44,7 @@ namespace jalmevio.BusinessLayer
                     _queue.Dequeue();
 
                 if (_queue.Count < 50)
-                    _queue.Enqueue(DataContext.Log(data));
+                    _queue.Enqueue(Task.Run(() => DataContext.Log(data)));
             }
             catch (Exception e)
             {

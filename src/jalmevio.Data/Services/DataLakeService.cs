@@ -59,10 +59,17 @@ public class DataLakeService : IDataLakeService
 
 		_DataLakeClient.Init(settings);
 		var checkedAt = DateTime.UtcNow;
-		if (await _DataLakeClient.HasChanges(_LastSchemaCheck))
+		try
 		{
-			await ProcessSchema(token);
-			_LastSchemaCheck = checkedAt;
+			if (await _DataLakeClient.HasChanges(_LastSchemaCheck))
+			{
+				await ProcessSchema(token);
+				_LastSchemaCheck = checkedAt;
+			}
+		}
+		catch (Exception ex)
+		{
+			_Logger.LogError(ex, "The Data Catalog could not be processed");
 		}
 
 		var tables = (await _DataContext.GetDataTables()).Where(t => t.ActivateTabledata || t.ActivateAuditdata);

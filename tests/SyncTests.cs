@@ -1,0 +1,123 @@
+using jalmevio.Data;
+
+namespace jalmevio.Tests;
+
+public class SyncTests : IAsyncLifetime
+{
+    private readonly AppFactory _App = new();
+    private IonStandIn _Ion = null!;
+    private IServicesState _State = null!;
+
+    public async Task InitializeAsync()
+    {
+        _Ion = await IonStandIn.Start(_App.Folder);
+        _State = _App.Get<IServicesState>();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _Ion.DisposeAsync();
+        _App.Dispose();
+    }
+
+    private async Task Configure(string? password = null, params DataTable[] tables)
+    {
+        await _App.Get<IDataContext>().SaveSettings(_Ion.Settings(password));
+        await _App.Get<IDataContext>().SaveDataTables(tables.Length > 0 ? tables : [Items(), new DataTable { Name = "LN_tcmcs003", ActivateTabledata = true }]);
+        await _App.Get<IDataLakeService>().ProcessSchema(CancellationToken.None);
+        await _App.Get<IDataLakeService>().SetServiceState(false, true);
+    }
+
+    private static DataTable Items() => new() { Name = "LN_tcibd001", ActivateTabledata = true, ActivateAuditdata = true };
+
+    private Task Run() => _App.Get<IDataLakeService>().StartProcessingAsync(CancellationToken.None);
+
+    [Fact]
+    public async Task TheDataLakeListsTheCatalogsTables()
+    {
+        var tables = await _App.Get<IDataLakeClient>().GetAvailabeSchemas(_Ion.Settings());
+
+        Assert.Equal(["LN_tcibd001", "LN_tcmcs003"], tables.Order());
+    }
+
+    [Fact]
+    public async Task TheSchemaCreatesTheTablesWithTheDerivedColumns()
+    {
+        await Configure();
+
+        Assert.Equal(["crdt|datetime|0|0", "dsca|text|0|0", "item|text|1|1", "kitm|integer|0|0", "sern|integer|0|0", "txta_de_DE|text|0|0", "txta_en_US|text|0|0", "wght|real|0|0"],
+            _App.Query("select name, lower(type), \"notnull\", pk from pragma_table_info('TD_LN_tcibd001') order by name"));
+        Assert.Equal(["crdt", "deleted", "dsca", "item", "kitm", "sequencenumber", "sern", "timestamp", "txta_de_DE", "txta_en_US", "username", "wght"],
+            _App.Query("select name from pragma_table_info('TD_LN_tcibd001_Archive') order by name"));
+        Assert.Equal(["item", "sequencenumber"], _App.Query("select name from pragma_table_info('TD_LN_tcibd001_Archive') where pk > 0 order by pk"));
+        Assert.Empty(_App.Query("select name from sqlite_master where name = 'TD_LN_tcmcs003_Archive'"));
+    }
+
+    [Fact]
+    public async Task TheSyncLoadsEveryVersionOnceAndKeepsTheTableCurrent()
+    {
+        await Configure();
+
+        await Run();
+
+        Assert.Equal(["ITEM-001|Hex bolt M8 zinc|1|Sechskantschraube, verzinkt"], _App.Query("select item, dsca, kitm, txta_de_DE from TD_LN_tcibd001"));
+        Assert.Equal(["ITEM-001|1|0", "ITEM-002|2|0", "ITEM-001|3|0", "ITEM-002|4|1"], _App.Query("select item, sequencenumber, deleted from TD_LN_tcibd001_Archive order by sequencenumber"));
+        Assert.Equal(["SUB", "WH1"], _App.Query("select cwar from TD_LN_tcmcs003 order by cwar"));
+        Assert.Equal(4, _State.SyncInformation["LN_tcibd001"].LastSyncCount);
+        Assert.Equal(0, _State.TablesError);
+        Assert.True((await _App.Get<IDataContext>().GetDataTables()).Single(t => t.Name == "LN_tcibd001").DataRead > new DateTime(2026, 11, 3, 8, 0, 0));
+
+        await Run();
+
+        Assert.Equal(0, _State.SyncInformation["LN_tcibd001"].LastSyncCount);
+        Assert.Equal(4, _App.Query("select item from TD_LN_tcibd001_Archive").Count);
+        Assert.Equal(2, _State.TablesOk);
+    }
+
+    [Fact]
+    public async Task LoadedDocumentsAreDeletedFromTheDataLakeWhenTheTableAsks()
+    {
+        var items = Items();
+        items.DeleteDataLakeFiles = true;
+        await Configure(null, items, new DataTable { Name = "LN_tcmcs003", ActivateTabledata = true });
+
+        await Run();
+
+        Assert.Empty(_Ion.Documents("LN_tcibd001"));
+        Assert.Single(_Ion.Documents("LN_tcmcs003"));
+        Assert.Equal(4, _App.Query("select item from TD_LN_tcibd001_Archive").Count);
+    }
+
+    [Fact]
+    public async Task DeletingDataLakeFilesRemovesAllOfATablesDocuments()
+    {
+        await _App.Get<IDataContext>().SaveSettings(_Ion.Settings());
+
+        await _App.Get<IDataLakeService>().DeleteDataLakeFiles(new DataTable { Name = "LN_tcibd001" });
+
+        Assert.Empty(_Ion.Documents("LN_tcibd001"));
+        Assert.Single(_Ion.Documents("LN_tcmcs003"));
+    }
+
+    [Fact]
+    public async Task ErrorsAreKeptPerTableUntilALoadSucceeds()
+    {
+        await Configure();
+        await _App.Get<IDataContext>().SaveSettings(_Ion.Settings("wrong password"));
+
+        await Run();
+        await Run();
+
+        var info = _State.SyncInformation["LN_tcibd001"];
+        Assert.Equal(2, info.ErrorCount);
+        Assert.Contains("401", info.LastSyncErrorMessage);
+        Assert.Equal(2, _State.TablesError);
+
+        await _App.Get<IDataContext>().SaveSettings(_Ion.Settings());
+        await Run();
+
+        Assert.Equal(0, _State.SyncInformation["LN_tcibd001"].ErrorCount);
+        Assert.Equal("", _State.SyncInformation["LN_tcibd001"].LastSyncErrorMessage);
+        Assert.Equal(0, _State.TablesError);
+    }
+}
