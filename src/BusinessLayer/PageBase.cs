@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using MudBlazor;
 using System.ComponentModel;
 
 namespace jalmevio.Components.Generic
@@ -52,6 +54,25 @@ namespace jalmevio.Components.Generic
             InvokeAsync(() => StateHasChanged());
         }
 
+
+        protected void AddTextField<T>(RenderTreeBuilder builder, int sequence, string label, T value, Action<T> setValue)
+        {
+            builder.OpenComponent<MudTextField<T>>(sequence);
+            builder.AddComponentParameter(sequence + 1, "Label", label);
+            builder.AddComponentParameter(sequence + 2, "Value", value);
+            builder.AddComponentParameter(sequence + 3, "ValueChanged", EventCallback.Factory.Create<T>(this, setValue));
+            builder.CloseComponent();
+        }
+
+        protected void AddSwitch(RenderTreeBuilder builder, int sequence, string label, bool value, Action<bool> setValue)
+        {
+            builder.OpenComponent<MudSwitch<bool>>(sequence);
+            builder.AddComponentParameter(sequence + 1, "Label", label);
+            builder.AddComponentParameter(sequence + 2, "Color", Color.Primary);
+            builder.AddComponentParameter(sequence + 3, "Value", value);
+            builder.AddComponentParameter(sequence + 4, "ValueChanged", EventCallback.Factory.Create<bool>(this, setValue));
+            builder.CloseComponent();
+        }
 
         public virtual void Dispose()
         {

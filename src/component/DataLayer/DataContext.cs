@@ -19,7 +19,7 @@ namespace jalmevio.DataLayer
         private Dictionary<string, (DateTime validuntil, SettingEntity? value)> _Cache = [];
         private TableEntity[]? _TableEntity;
         private System.Data.Common.DbTransaction? _TableTransaction = null;
-        private readonly System.Data.Common.DbConnection _DbConnection;
+        private System.Data.Common.DbConnection _DbConnection;
         private readonly SemaphoreSlim _DbSemaphore = new(1), _DbSettingsSemaphore = new(1), _QuerySemaphore = new(1);
         private bool _Connected;
         
@@ -38,12 +38,7 @@ namespace jalmevio.DataLayer
             catch {
             }
             _TableToCreate = tableToCreate;
-            _DbConnection = _DBType switch
-            {
-                enmDBType.MSSQL => new Microsoft.Data.SqlClient.SqlConnection(_ConnectionString),
-                enmDBType.MSSQLLite => new Microsoft.Data.Sqlite.SqliteConnection(_ConnectionString),
-                _ => throw new NotImplementedException($"Database type {_DBType} is not implemented.")
-            };
+            _DbConnection = CreateConnection(_DBType, _ConnectionString);
             _DbConnection.StateChange += (s, e) =>
             {
                 if (e.CurrentState != ConnectionState.Open)
@@ -55,6 +50,13 @@ namespace jalmevio.DataLayer
         }   
 
         #region Instance
+
+        private static System.Data.Common.DbConnection CreateConnection(enmDBType type, string connectionString) => type switch
+            {
+                enmDBType.MSSQL => new Microsoft.Data.SqlClient.SqlConnection(connectionString),
+                enmDBType.MSSQLLite => new Microsoft.Data.Sqlite.SqliteConnection(connectionString),
+                _ => throw new NotImplementedException($"Database type {type} is not implemented.")
+            };
 
         public IDataContext Clone()
         {
@@ -634,11 +636,8 @@ namespace jalmevio.DataLayer
                 await tmp.SavePausedState(true);
                 _ConnectionString = connectionstring;
                 _DBType = type;
-                if (_DbConnection.State == ConnectionState.Open)
-                {
-                    await _DbConnection.CloseAsync();
-                }
-                _DbConnection.ConnectionString = connectionstring;
+                _DbConnection.Dispose();
+                _DbConnection = CreateConnection(type, connectionstring);
                 _Cache.Clear();
             }
             finally

@@ -107,23 +107,4 @@ public class License : PageBase<LicenseViewModel>
 
         AddTextField(actions, 111, "License Key", ViewModel.LicenseKey, value => ViewModel.LicenseKey = value);
     }
-
-    private void AddTextField<T>(RenderTreeBuilder builder, int sequence, string label, T value, Action<T> setValue)
-    {
-        builder.OpenComponent<MudTextField<T>>(sequence);
-        builder.AddComponentParameter(sequence + 1, "Label", label);
-        builder.AddComponentParameter(sequence + 2, "Value", value);
-        builder.AddComponentParameter(sequence + 3, "ValueChanged", EventCallback.Factory.Create<T>(this, setValue));
-        builder.CloseComponent();
-    }
-
-    private void AddSwitch(RenderTreeBuilder builder, int sequence, string label, bool value, Action<bool> setValue)
-    {
-        builder.OpenComponent<MudSwitch<bool>>(sequence);
-        builder.AddComponentParameter(sequence + 1, "Label", label);
-        builder.AddComponentParameter(sequence + 2, "Color", Color.Primary);
-        builder.AddComponentParameter(sequence + 3, "Value", value);
-        builder.AddComponentParameter(sequence + 4, "ValueChanged", EventCallback.Factory.Create<bool>(this, setValue));
-        builder.CloseComponent();
-    }
 }

@@ -81,6 +81,7 @@ public class SettingsViewModel(
             if (!_DataContext.IsConfigured)
                 return;
 
+            SelectedDatabaseType = _Configuration.GetValue<enmDBType>("DatabaseType");
             var connectionString = _DataContext.ConnectionString;
             string[] affirmatives = ["yes", "true"];
             string[] excludeothers = ["server", "database", "initial catalog", "trusted_connection", "user id", "password"];
