@@ -1,4 +1,8 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using jalmevio.Data;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
 
 namespace jalmevio.Tests;
 
@@ -119,5 +123,49 @@ public class SyncTests : IAsyncLifetime
         Assert.Equal(0, _State.SyncInformation["LN_tcibd001"].ErrorCount);
         Assert.Equal("", _State.SyncInformation["LN_tcibd001"].LastSyncErrorMessage);
         Assert.Equal(0, _State.TablesError);
+    }
+
+    private async Task<ISheet> Export(object parameter)
+    {
+        var response = await _App.CreateClient().PostAsJsonAsync("api/v1/ArchiveData/xlsx", parameter);
+        response.EnsureSuccessStatusCode();
+        return new XSSFWorkbook(await response.Content.ReadAsStreamAsync()).GetSheetAt(0);
+    }
+
+    private static List<string> Rows(ISheet sheet, int column) =>
+        Enumerable.Range(1, sheet.LastRowNum).Select(r => sheet.GetRow(r).GetCell(column).ToString()!).ToList();
+
+    [Fact]
+    public async Task TheArchiveListsTheAuditTablesWithTheirColumns()
+    {
+        await Configure();
+
+        var tables = await _App.CreateClient().GetFromJsonAsync<JsonElement[]>("api/v1/ArchiveData");
+
+        Assert.Equal("TD_LN_tcibd001_Archive", tables!.Single().GetProperty("tableName").GetString());
+        Assert.Contains(tables!.Single().GetProperty("columns").EnumerateArray(), c => c.GetProperty("name").GetString() == "kitm" && c.GetProperty("enumValues").GetProperty("2").GetString() == "tckitm.manufacture");
+    }
+
+    [Fact]
+    public async Task TheArchiveExportsTheAskedRowsNewestFirst()
+    {
+        await Configure();
+        await Run();
+
+        var newest = await Export(new { Table = "LN_tcibd001", Top = 3 });
+        var header = newest.GetRow(0);
+        Assert.Equal(["Timestamp", "User", "Sequence Number"], Enumerable.Range(0, 3).Select(i => header.GetCell(i).StringCellValue));
+        Assert.StartsWith("LN_tcibd001_Archive.timestamp", header.GetCell(0).CellComment.String.String);
+        Assert.Equal(["4", "3", "2"], Rows(newest, 2));
+
+        var item = await Export(new { Table = "LN_tcibd001", Keys = new { item = "ITEM-001" }, TechnicalHeading = true });
+        Assert.Equal("LN_tcibd001_Archive.sequencenumber", item.GetRow(0).GetCell(2).StringCellValue);
+        Assert.Equal(["3", "1"], Rows(item, 2));
+
+        var dated = await Export(new { Table = "LN_tcibd001", DateFrom = "2026-11-02T07:58:30Z", DateTo = "2026-11-03T07:58:30Z" });
+        Assert.Equal(["3", "2"], Rows(dated, 2));
+
+        var unknown = await Export(new { Table = "LN_unknown" });
+        Assert.Null(unknown.GetRow(0));
     }
 }

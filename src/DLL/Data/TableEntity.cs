@@ -377,7 +377,7 @@ namespace jalmevio.Data
             }
         }
 
-        public void PrepareCommand(System.Data.Common.DbCommand command, jalmevio.Controller.ArchiveDataParameter parameter)
+        public void PrepareCommand(System.Data.Common.DbCommand command, jalmevio.Controller.ArchiveDataParameter parameter, enmDBType dbtype)
         {
             int paramcnt = 1;
             var keys = parameter.Keys?.Where(k => Columns.Any(c => c.Name == k.Key)).ToList() ?? new();
@@ -424,7 +424,8 @@ namespace jalmevio.Data
             if (TableName.EndsWith("_Archive"))
                 TableName = TableName.Substring(0, TableName.Length - "_Archive".Length);
 
-            command.CommandText =
+            command.CommandText = dbtype == enmDBType.MSSQLLite ?
+                $@"Select * from [{TableName}_Archive] where {condition} order by [sequencenumber] desc limit {parameter.Top}" :
                 $@"Select TOP ({parameter.Top}) * from [{TableName}_Archive] with (nolock) where {condition} order by [sequencenumber] desc";
             command.CommandTimeout = 0;
         }

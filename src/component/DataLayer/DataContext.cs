@@ -871,7 +871,7 @@ namespace jalmevio.DataLayer
                 return new();
             }
             var command = _DbConnection.CreateCommand();
-            tableentity.PrepareCommand(command, parameter);
+            tableentity.PrepareCommand(command, parameter, _DBType);
             _Logger.LogDebug("ReadData: " + command.CommandText);
             using var reader = await command.ExecuteReaderAsync();
             List<Dictionary<string, object?>> result = [];
