@@ -37,7 +37,7 @@ public class SettingsTests : IAsyncLifetime
         return (page, services.GetRequiredService<ISnackbar>(), (RecordingJSRuntime)services.GetRequiredService<IJSRuntime>());
     }
 
-    private static string[] Messages(ISnackbar snackbar) => snackbar.ShownSnackbars.Select(s => s.Message).ToArray();
+    private static string[] Messages(ISnackbar snackbar) => snackbar.ShownSnackbars.Select(s => s.Message ?? "").ToArray();
 
     private async Task<SettingsViewModel> ConnectDataLake()
     {

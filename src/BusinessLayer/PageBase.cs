@@ -55,12 +55,12 @@ namespace jalmevio.Components.Generic
         }
 
 
-        protected void AddTextField<T>(RenderTreeBuilder builder, int sequence, string label, T value, Action<T> setValue)
+        protected void AddTextField<TValue>(RenderTreeBuilder builder, int sequence, string label, TValue value, Action<TValue> setValue)
         {
-            builder.OpenComponent<MudTextField<T>>(sequence);
+            builder.OpenComponent<MudTextField<TValue>>(sequence);
             builder.AddComponentParameter(sequence + 1, "Label", label);
             builder.AddComponentParameter(sequence + 2, "Value", value);
-            builder.AddComponentParameter(sequence + 3, "ValueChanged", EventCallback.Factory.Create<T>(this, setValue));
+            builder.AddComponentParameter(sequence + 3, "ValueChanged", EventCallback.Factory.Create<TValue>(this, setValue));
             builder.CloseComponent();
         }
 
