@@ -61,12 +61,13 @@ public class SyncTests : IAsyncLifetime
     public async Task TheSyncLoadsEveryVersionOnceAndKeepsTheTableCurrent()
     {
         await Configure();
+        File.WriteAllText(Path.Combine(_Ion.DataFolder, "lake/LN_tcmcs003/20261104T080000Z.ndjson"), """{"cwar":"WH2","dsca":null,"typw":null,"typw_kw":null,"sequencenumber":3,"deleted":false,"username":"jdoe","timestamp":"2026-11-04T08:58:00Z"}""");
 
         await Run();
 
         Assert.Equal(["ITEM-001|Hex bolt M8 zinc|1|Sechskantschraube, verzinkt"], _App.Query("select item, dsca, kitm, txta_de_DE from TD_LN_tcibd001"));
         Assert.Equal(["ITEM-001|1|0", "ITEM-002|2|0", "ITEM-001|3|0", "ITEM-002|4|1"], _App.Query("select item, sequencenumber, deleted from TD_LN_tcibd001_Archive order by sequencenumber"));
-        Assert.Equal(["SUB", "WH1"], _App.Query("select cwar from TD_LN_tcmcs003 order by cwar"));
+        Assert.Equal(["SUB|Subcontractor stock|2", "WH1|Main warehouse|1", "WH2||"], _App.Query("select cwar, dsca, typw from TD_LN_tcmcs003 order by cwar"));
         Assert.Equal(4, _State.SyncInformation["LN_tcibd001"].LastSyncCount);
         Assert.Equal(0, _State.TablesError);
         Assert.True((await _App.Get<IDataContext>().GetDataTables()).Single(t => t.Name == "LN_tcibd001").DataRead > new DateTime(2026, 11, 3, 8, 0, 0));
@@ -157,6 +158,8 @@ public class SyncTests : IAsyncLifetime
         Assert.Equal(["Timestamp", "User", "Sequence Number"], Enumerable.Range(0, 3).Select(i => header.GetCell(i).StringCellValue));
         Assert.StartsWith("LN_tcibd001_Archive.timestamp", header.GetCell(0).CellComment.String.String);
         Assert.Equal(["4", "3", "2"], Rows(newest, 2));
+        Assert.Equal("Item Type", header.GetCell(5).StringCellValue);
+        Assert.Equal(["", "purchase", "manufacture"], Rows(newest, 5));
 
         var item = await Export(new { Table = "LN_tcibd001", Keys = new { item = "ITEM-001" }, TechnicalHeading = true });
         Assert.Equal("LN_tcibd001_Archive.sequencenumber", item.GetRow(0).GetCell(2).StringCellValue);

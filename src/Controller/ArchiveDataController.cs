@@ -74,7 +74,7 @@ namespace jalmevio.Controller
                     // create header row
                     ICell cell = headerRow.CreateCell(i);
                     var technicalName = sheetName + "." + columnNames[i];
-                    var displayName = col?.Description ?? sheetName;
+                    var displayName = col?.Description ?? columnNames[i];
                     var main = parameter.TechnicalHeading ? technicalName : displayName;
                     var comment = parameter.TechnicalHeading ? displayName : technicalName;
                     cell.SetCellValue(main);
@@ -99,13 +99,13 @@ namespace jalmevio.Controller
                         if (val != null)
                         {
                             // translate enums
-                            if (!parameter.TechnicalHeading && val is int intValue && (columns[i]?.EnumValues.ContainsKey(intValue) ?? false))
+                            if (!parameter.TechnicalHeading && (val is long longValue ? (int)longValue : val) is int intValue && (columns[i]?.EnumValues.ContainsKey(intValue) ?? false))
                             {
                                 val = columns[i].EnumValues[intValue];
                                 // rebuild cp enum
                                 if (!cpEnum.ContainsKey(i))
                                 {
-                                    string eprefix = (string)val;
+                                    string eprefix = ((string)val).Substring(0, ((string)val).LastIndexOf('.') + 1);
                                     while (!string.IsNullOrWhiteSpace(eprefix) && !columns[i].EnumValues.Values.All(ev => ev.StartsWith(eprefix)))
                                         eprefix = eprefix.Substring(0, eprefix.LastIndexOf(".", eprefix.Length - 2) + 1);
                                     cpEnum.Add(i, eprefix);
@@ -122,7 +122,7 @@ namespace jalmevio.Controller
                                     break;
                                 case "DateTime":
                                     dataRow.CreateCell(i).SetCellValue((DateTime)val);
-                                    dataRow.Cells[i].CellStyle = dateCellStyle;
+                                    dataRow.GetCell(i).CellStyle = dateCellStyle;
                                     break;
                                 case "String":
                                     dataRow.CreateCell(i).SetCellValue((string)val);

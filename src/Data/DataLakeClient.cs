@@ -274,16 +274,6 @@ namespace jalmevio.BusinessLayer
                     return;
                 }
             }
-            if (!_Deletions.ContainsKey(DateTime.UtcNow.Date))
-            {
-                _Deletions.Clear();
-                _Deletions[DateTime.UtcNow.Date] = new List<string>() { table.Name };
-            }
-            else
-            {
-                _Deletions[DateTime.UtcNow.Date].Add(table.Name);
-
-            }
             if (table.DeleteDataLakeFilesAfterDays == 0)
             {
                 definition = !force ? $"(dl_document_name eq '{table.Name}') and (dl_id eq '{id}')" : "(dl_document_name eq '" + table.Name + "')";
@@ -300,6 +290,16 @@ namespace jalmevio.BusinessLayer
 
             HttpResponseMessage response = await _HttpClient.SendAsync(request, _CancellationTokenSource.Token);
             response.EnsureSuccessStatusCode();
+            if (!_Deletions.ContainsKey(DateTime.UtcNow.Date))
+            {
+                _Deletions.Clear();
+                _Deletions[DateTime.UtcNow.Date] = new List<string>() { table.Name };
+            }
+            else
+            {
+                _Deletions[DateTime.UtcNow.Date].Add(table.Name);
+
+            }
         }
     }
 }

@@ -41,12 +41,13 @@ namespace jalmevio.DataLayer
         public static string CreateTableIfNotExists(string tableName, TableEntity.Column[] columndefinitions, enmDBType driver, string[] primarykey = null)
         {
             var allDefinitions = string.Join(",", columndefinitions.Select(c => ColumnDefinition(c, driver)));
+            var primaryKey = string.Join(",", (primarykey ?? columndefinitions.Where(c => c.IsPrimaryKey).Select(c => c.Name)).Select(c => MaskColumn(c, driver)));
             return driver switch
             {
                 enmDBType.MSSQL => $"IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='" + tableName + "' AND xtype='U') " +
-                                        $"CREATE TABLE [{tableName}] ({allDefinitions}, PRIMARY KEY ({string.Join(",", (primarykey ?? columndefinitions.Where(c => c.IsPrimaryKey).Select(c => c.Name)).Select(c => MaskColumn(c, driver)))}));",
+                                        $"CREATE TABLE [{tableName}] ({allDefinitions}{(primaryKey == "" ? "" : $", PRIMARY KEY ({primaryKey})")});",
                 enmDBType.MSSQLLite => $"CREATE TABLE IF NOT EXISTS {tableName} ({allDefinitions}" +
-                                        (columndefinitions.Any(c => c.IsIdentity) ? "" : ", PRIMARY KEY (" + string.Join(",", (primarykey ?? columndefinitions.Where(c => c.IsPrimaryKey).Select(c => c.Name)).Select(c => MaskColumn(c, driver))) + ")") + ")",
+                                        (columndefinitions.Any(c => c.IsIdentity) || primaryKey == "" ? "" : ", PRIMARY KEY (" + primaryKey + ")") + ")",
                 _ => throw new ArgumentException("wrong driver")
             };
         }

@@ -106,7 +106,7 @@ namespace jalmevio.Data
                         Column? cenum = null;
                         if (column.EndsWith("_kw") || column.Contains("_kw_"))
                         {
-                            cenum = Columns.FirstOrDefault(on => on.Name == column.Substring(0, column.Length - 3));
+                            cenum = Columns.FirstOrDefault(on => on.Name == column.Substring(0, column.EndsWith("_kw") ? column.Length - 3 : column.LastIndexOf("_kw_")));
 
                             if (cenum != null)
                             {
@@ -339,7 +339,7 @@ namespace jalmevio.Data
                 string param = _InsertCommandParameter[column.Name];
                 string jsn = string.IsNullOrWhiteSpace(column.Language) ? column.Name : column.Name.Substring(0, column.Name.Length - column.Language.Length - 1);
 
-                if (!values.ContainsKey(jsn))
+                if (!values.ContainsKey(jsn) || values[jsn].ValueKind == System.Text.Json.JsonValueKind.Null)
                     _InsertCommand.Parameters[param].Value = DBNull.Value;
                 else
                 if (!string.IsNullOrWhiteSpace(column.Language))
