@@ -73,6 +73,13 @@ public class SettingsTests : IAsyncLifetime
             var written = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(file));
             Assert.Equal("MSSQLLite", written.GetProperty("DatabaseType").GetString());
             Assert.Equal(_App.ConnectionString, EncryptionHelper.DecryptAES(written.GetProperty("ConnectionStrings").GetProperty("Default").GetString()!));
+
+            page.Other = $"Data Source={Path.Combine(_App.Folder, "other.db")}";
+            await page.Apply();
+            page.Other = _App.ConnectionString;
+            await page.Apply();
+            await page.OnInitializedAsync();
+            Assert.Equal(_App.ConnectionString, page.Other, ignoreCase: true);
         }
         finally
         {

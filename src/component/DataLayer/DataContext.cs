@@ -39,15 +39,17 @@ namespace jalmevio.DataLayer
             }
             _TableToCreate = tableToCreate;
             _DbConnection = CreateConnection(_DBType, _ConnectionString);
-            _DbConnection.StateChange += (s, e) =>
-            {
-                if (e.CurrentState != ConnectionState.Open)
-                {
-                    StateChange?.Invoke(this, e);
-                }
-            };
+            _DbConnection.StateChange += OnConnectionStateChange;
             _Logger.LogInformation("Databasecontext created");
         }   
+
+        private void OnConnectionStateChange(object s, StateChangeEventArgs e)
+        {
+            if (e.CurrentState != ConnectionState.Open)
+            {
+                StateChange?.Invoke(this, e);
+            }
+        }
 
         #region Instance
 
@@ -97,6 +99,7 @@ namespace jalmevio.DataLayer
             }
             catch (Exception ex)
             {
+                _Connected = false;
                 _Logger.LogError(ex, "Error connecting to database");
             }
             finally
@@ -113,7 +116,7 @@ namespace jalmevio.DataLayer
         {
             if (ensure && ! await EnsureConnected())
                 throw new Exception("DB not connected");
-            var command = _DbConnection.CreateCommand();
+            using var command = _DbConnection.CreateCommand();
             command.CommandText = sql;
             command.Transaction = tx;
             command.CommandTimeout = 5;
@@ -153,7 +156,7 @@ namespace jalmevio.DataLayer
         {
             if (ensure && !await EnsureConnected())
                 throw new Exception("DB not connected");
-            var command = _DbConnection.CreateCommand();
+            using var command = _DbConnection.CreateCommand();
             command.CommandText = sql;
             command.Transaction = tx;
             for (int i = 0; i < parameter.Length; i++)
@@ -415,7 +418,7 @@ namespace jalmevio.DataLayer
         {
             await EnsureConnected();
             _Logger.Log(LogLevel.None, "DropDataTable:\n{name}", dataTable.Name);
-            var tx = await _DbConnection.BeginTransactionAsync();
+            await using var tx = await _DbConnection.BeginTransactionAsync();
             try
             {
                 var tableentity = new TableEntity(dataTable, new(), false);
@@ -620,24 +623,23 @@ namespace jalmevio.DataLayer
                 using var tmp = new DataContext(_Logger, _Configuration, type, connectionstring);
                 await tmp.EnsureCreated();
                 var version = await tmp.GetSetting("Version");
-                if (version == "0.1")
+                if (version != "0.1")
                 {
-                    return;
+                    if (version != null)
+                    {
+                        throw new Exception("Version Setting not found!");
+                    }
+                    await tmp.SetSetting("Version", "0.1");
+                    var keys = EncryptionHelper.CreateKeyPair();
+                    await tmp.SetKeys(keys.Item2, keys.Item1);
+                    await tmp.SetLogLevelAsync( LogLevel.Error);
+                    await tmp.SavePausedState(true);
                 }
-
-                if (version != null)
-                {
-                    throw new Exception("Version Setting not found!");
-                }
-                await tmp.SetSetting("Version", "0.1");
-                var keys = EncryptionHelper.CreateKeyPair();
-                await tmp.SetKeys(keys.Item2, keys.Item1);
-                await tmp.SetLogLevelAsync( LogLevel.Error);
-                await tmp.SavePausedState(true);
                 _ConnectionString = connectionstring;
                 _DBType = type;
                 _DbConnection.Dispose();
                 _DbConnection = CreateConnection(type, connectionstring);
+                _DbConnection.StateChange += OnConnectionStateChange;
                 _Cache.Clear();
             }
             finally
@@ -683,7 +685,7 @@ namespace jalmevio.DataLayer
         }
         public async Task<bool> TryConnect(enmDBType type, string connectionstring)
         {
-            var tmp = new DataContext(_Logger, _Configuration, type, connectionstring);
+            using var tmp = new DataContext(_Logger, _Configuration, type, connectionstring);
             var con = await tmp.IsConnectable();
             return con;
         }
@@ -852,6 +854,7 @@ namespace jalmevio.DataLayer
             if (_TableTransaction == null)
                 return;
             await _TableTransaction.CommitAsync();
+            await _TableTransaction.DisposeAsync();
             _TableTransaction = null;
         }
 
@@ -860,6 +863,7 @@ namespace jalmevio.DataLayer
             if (_TableTransaction == null)
                 return;
             await _TableTransaction.RollbackAsync();
+            await _TableTransaction.DisposeAsync();
             _TableTransaction = null;
         }
 
@@ -870,7 +874,7 @@ namespace jalmevio.DataLayer
             {
                 return new();
             }
-            var command = _DbConnection.CreateCommand();
+            using var command = _DbConnection.CreateCommand();
             tableentity.PrepareCommand(command, parameter, _DBType);
             _Logger.LogDebug("ReadData: " + command.CommandText);
             using var reader = await command.ExecuteReaderAsync();

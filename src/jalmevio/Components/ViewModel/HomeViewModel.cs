@@ -24,7 +24,7 @@ namespace jalmevio.Components.ViewModel
             _DataLakeService = dataLakeService;
             servicesState.PropertyChanged += (s, e) =>
             {
-                OnPropertyChanged(nameof(servicesState));
+                OnPropertyChanged(nameof(ServicesState));
             };
         }
 
