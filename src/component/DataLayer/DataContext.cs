@@ -39,7 +39,6 @@ namespace jalmevio.DataLayer
             }
             _TableToCreate = tableToCreate;
             _DbConnection = CreateConnection(_DBType, _ConnectionString);
-            _DbConnection.StateChange += OnConnectionStateChange;
             _Logger.LogInformation("Databasecontext created");
         }   
 
@@ -53,12 +52,17 @@ namespace jalmevio.DataLayer
 
         #region Instance
 
-        private static System.Data.Common.DbConnection CreateConnection(enmDBType type, string connectionString) => type switch
+        private System.Data.Common.DbConnection CreateConnection(enmDBType type, string connectionString)
+        {
+            System.Data.Common.DbConnection connection = type switch
             {
                 enmDBType.MSSQL => new Microsoft.Data.SqlClient.SqlConnection(connectionString),
                 enmDBType.MSSQLLite => new Microsoft.Data.Sqlite.SqliteConnection(connectionString),
                 _ => throw new NotImplementedException($"Database type {type} is not implemented.")
             };
+            connection.StateChange += OnConnectionStateChange;
+            return connection;
+        }
 
         public IDataContext Clone()
         {
@@ -639,7 +643,6 @@ namespace jalmevio.DataLayer
                 _DBType = type;
                 _DbConnection.Dispose();
                 _DbConnection = CreateConnection(type, connectionstring);
-                _DbConnection.StateChange += OnConnectionStateChange;
                 _Cache.Clear();
             }
             finally
