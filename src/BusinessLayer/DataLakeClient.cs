@@ -46,9 +46,7 @@ namespace jalmevio.BusinessLayer
             if (token == string.Empty)
                 throw new Exception("Authentication failed!");
 
-            string[] schemas = await ListSchemas();
-
-            return schemas;
+            return await ListSchemas();
         }
 
         private string GetUrl(string path, string request)
@@ -171,15 +169,7 @@ namespace jalmevio.BusinessLayer
             HttpResponseMessage response = await _HttpClient.SendAsync(request, _CancellationTokenSource.Token);
             response.EnsureSuccessStatusCode();
 
-            try
-            {
-                datacatalogObject? result = await response.Content.ReadFromJsonAsync<datacatalogObject>(_CancellationTokenSource.Token);
-                return result;
-            }
-            catch
-            {
-                throw;
-            }
+            return await response.Content.ReadFromJsonAsync<datacatalogObject>(_CancellationTokenSource.Token);
         }
 
         /// <summary>
@@ -195,8 +185,7 @@ namespace jalmevio.BusinessLayer
             if (_HttpClient == null || _Settings == null)
                 throw new Exception("HttpClient or Settings is null");
 
-            string definition;
-            definition = $"(dl_document_name eq '{table.Name}')  and (dl_document_date gt '{table.DataRead:yyyy-MM-ddTHH:mm:ss.fffZ}')";
+            string definition = $"(dl_document_name eq '{table.Name}')  and (dl_document_date gt '{table.DataRead:yyyy-MM-ddTHH:mm:ss.fffZ}')";
 
             _Logger.LogInformation("LoadData " + definition);
 

@@ -19,7 +19,7 @@ namespace jalmevio.BusinessLayer
 
         public bool IsEnabled(LogLevel logLevel)
         {
-            return (int)logLevel >= (int)LogLevel && DataContext != null;
+            return logLevel >= LogLevel && DataContext != null;
         }
 
 

@@ -14,9 +14,7 @@ namespace jalmevio.BusinessLayer
 
         public ILogger CreateLogger(string categoryName)
         {
-            DatabaseLogger result = new DatabaseLogger(categoryName);
-
-            return result;
+            return new DatabaseLogger(categoryName);
         }
 
         public void Dispose()

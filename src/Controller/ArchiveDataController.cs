@@ -160,8 +160,7 @@ namespace jalmevio.Controller
             using (MemoryStream ms = new MemoryStream())
             {
                 workbook.Write(ms, false);
-                byte[] byteResult = ms.ToArray();
-                return File(byteResult, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", $"{table}.xlsx");
+                return File(ms.ToArray(), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", $"{table}.xlsx");
             }
         }
     }

@@ -178,7 +178,7 @@ namespace jalmevio.Data
             {
                 foreach (var p in idpaths.EnumerateArray())
                 {
-                    var col = (p.GetString());
+                    var col = p.GetString();
                     if (col?.Length > 0)
                     {
                         col = col.Substring(3, col.Length - 5);
@@ -221,14 +221,12 @@ namespace jalmevio.Data
 
         public string CreateTable(enmDBType dbtype)
         {
-            var k = DBStatements.CreateTableIfNotExists(TableName, ColumnsIncluded, dbtype, PrimaryKey.Length != 0 ? PrimaryKey : null);
-            return k;
+            return DBStatements.CreateTableIfNotExists(TableName, ColumnsIncluded, dbtype, PrimaryKey.Length != 0 ? PrimaryKey : null);
         }
 
         public string DropTable(enmDBType dbtype)
         {
-            var k = DBStatements.DropTableIfExists(TableName, dbtype);
-            return k;
+            return DBStatements.DropTableIfExists(TableName, dbtype);
         }
 
         public string ModifyTable(enmDBType dbtype, TableEntity orig)

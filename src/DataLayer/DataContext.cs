@@ -649,7 +649,7 @@ namespace jalmevio.DataLayer
             {
                 _DbSemaphore.Release();
             }
-            var version2 = await this.GetSetting("Version");
+            await GetSetting("Version");
         }
 
         public bool IsConfigured => !string.IsNullOrWhiteSpace(_ConnectionString);
@@ -670,7 +670,7 @@ namespace jalmevio.DataLayer
                     return false;
                 }
                 await LoadSetting("Version");
-                var log = await GetLogging(0);
+                await GetLogging(0);
                 return true;
             }
             catch
@@ -689,8 +689,7 @@ namespace jalmevio.DataLayer
         public async Task<bool> TryConnect(enmDBType type, string connectionstring)
         {
             using var tmp = new DataContext(_Logger, _Configuration, type, connectionstring);
-            var con = await tmp.IsConnectable();
-            return con;
+            return await tmp.IsConnectable();
         }
         
         #endregion

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Localization;
 using jalmevio.Data;
 using MudBlazor;
 using MudBlazor.Utilities;
-using System.ComponentModel;
 
 namespace jalmevio.Components.Layout
 {
@@ -75,7 +74,7 @@ namespace jalmevio.Components.Layout
                     appBar.AddComponentParameter(20, "Class", "ml-2 logo-background");
                     appBar.AddComponentParameter(21, "Src", "logo.png");
                     appBar.AddComponentParameter(22, "Alt", "Logo");
-                    appBar.AddComponentParameter(23, "Height", (int?)50);
+                    appBar.AddComponentParameter(23, "Height", 50);
                     appBar.CloseComponent();
                     appBar.AddMarkupContent(24, "\r\n        ");
 
@@ -141,10 +140,10 @@ namespace jalmevio.Components.Layout
 
         protected override Task OnInitializedAsync()
         {
-            ServicesState.PropertyChanged += new PropertyChangedEventHandler((s, e) =>
+            ServicesState.PropertyChanged += (s, e) =>
             {
                 _ = InvokeAsync(StateHasChanged);
-            });
+            };
 
             return base.OnInitializedAsync();
         }

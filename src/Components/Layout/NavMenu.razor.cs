@@ -21,7 +21,7 @@ namespace jalmevio.Components.Layout
                 menu.AddComponentParameter(4, "Match", NavLinkMatch.All);
                 menu.AddAttribute(5, "ChildContent", (RenderFragment)(link =>
                 {
-                    link.AddContent(6, (string)L["Home"]);
+                    link.AddContent(6, L["Home"]);
                 }));
                 menu.CloseComponent();
                 menu.AddMarkupContent(7, "\r\n    ");
@@ -30,7 +30,7 @@ namespace jalmevio.Components.Layout
                 menu.AddComponentParameter(9, "Href", "/settings");
                 menu.AddAttribute(10, "ChildContent", (RenderFragment)(link =>
                 {
-                    link.AddContent(11, (string)L["Settings"]);
+                    link.AddContent(11, L["Settings"]);
                 }));
                 menu.CloseComponent();
                 menu.AddMarkupContent(12, "\r\n    ");
@@ -39,7 +39,7 @@ namespace jalmevio.Components.Layout
                 menu.AddComponentParameter(14, "Href", "/swagger");
                 menu.AddAttribute(15, "ChildContent", (RenderFragment)(link =>
                 {
-                    link.AddContent(16, (string)L["API"]);
+                    link.AddContent(16, L["API"]);
                 }));
                 menu.CloseComponent();
             }));

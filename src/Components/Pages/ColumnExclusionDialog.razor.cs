@@ -28,7 +28,7 @@ namespace jalmevio.Components.Pages
             builder.OpenComponent<MudDialog>(0);
             builder.AddAttribute(1, "TitleContent", (RenderFragment)(title =>
             {
-                title.AddContent(2, (string)L["Exclude Columns from Archiving"]);
+                title.AddContent(2, L["Exclude Columns from Archiving"]);
             }));
             builder.AddAttribute(3, "DialogContent", (RenderFragment)RenderDialogContent);
             builder.AddAttribute(9, "DialogActions", (RenderFragment)(actions =>

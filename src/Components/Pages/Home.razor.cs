@@ -27,22 +27,22 @@ public class Home : PageBase<HomeViewModel>
         {
             var state = ViewModel.ServicesState;
 
-            AddSettingsButton(statusBuilder, 3, state.IsDatabaseConnected, (string)L["Database"]);
+            AddSettingsButton(statusBuilder, 3, state.IsDatabaseConnected, L["Database"]);
             statusBuilder.AddMarkupContent(9, "\r\n    ");
-            AddSettingsButton(statusBuilder, 10, state.IsDataLakeConfigured, (string)L["Data Lake"]);
+            AddSettingsButton(statusBuilder, 10, state.IsDataLakeConfigured, L["Data Lake"]);
             statusBuilder.AddMarkupContent(16, "\r\n    ");
-            AddSettingsButton(statusBuilder, 17, state.IsLicenseValid, (string)L["License"]);
+            AddSettingsButton(statusBuilder, 17, state.IsLicenseValid, L["License"]);
             statusBuilder.AddMarkupContent(23, "\r\n    ");
 
             statusBuilder.OpenComponent<MudButton>(24);
             statusBuilder.AddComponentParameter(25, "Variant", Variant.Filled);
             statusBuilder.AddComponentParameter(26, "Color", state.IsServicePaused ? Color.Warning : Color.Primary);
-            statusBuilder.AddComponentParameter(27, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ViewModel.ToggleServicePause)));
+            statusBuilder.AddComponentParameter(27, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ViewModel.ToggleServicePause));
             statusBuilder.AddAttribute(28, "ChildContent", (RenderFragment)(content =>
             {
-                content.AddContent(29, (string)L["Service"]);
+                content.AddContent(29, L["Service"]);
                 content.AddContent(30, " ");
-                content.AddContent(31, (string)(ViewModel.ServicesState.IsServicePaused ? L["Paused"] : L["Running"]));
+                content.AddContent(31, ViewModel.ServicesState.IsServicePaused ? L["Paused"] : L["Running"]);
                 content.AddMarkupContent(32, " ...\r\n    ");
             }));
             statusBuilder.CloseComponent();
@@ -86,26 +86,26 @@ public class Home : PageBase<HomeViewModel>
         header.AddAttribute(46, "ChildContent", (RenderFragment)(cell =>
         {
             cell.OpenComponent<MudBadge>(47);
-            cell.AddComponentParameter(48, "Content", (object)(state.TablesError > 0 ? state.TablesError : state.TablesOk));
+            cell.AddComponentParameter(48, "Content", state.TablesError > 0 ? state.TablesError : state.TablesOk);
             cell.AddComponentParameter(49, "Color", state.TablesError > 0 ? Color.Error : Color.Primary);
-            cell.AddAttribute(50, "ChildContent", (RenderFragment)(badge => badge.AddContent(51, (string)L["Tablename"])));
+            cell.AddAttribute(50, "ChildContent", (RenderFragment)(badge => badge.AddContent(51, L["Tablename"])));
             cell.CloseComponent();
         }));
         header.CloseComponent();
         header.AddMarkupContent(52, "\r\n            ");
 
         header.OpenComponent<MudTh>(53);
-        header.AddAttribute(54, "ChildContent", (RenderFragment)(cell => cell.AddContent(55, (string)L["Last Count"])));
+        header.AddAttribute(54, "ChildContent", (RenderFragment)(cell => cell.AddContent(55, L["Last Count"])));
         header.CloseComponent();
         header.AddMarkupContent(56, "\r\n            ");
 
         header.OpenComponent<MudTh>(57);
-        header.AddAttribute(58, "ChildContent", (RenderFragment)(cell => cell.AddContent(59, (string)L["Status"])));
+        header.AddAttribute(58, "ChildContent", (RenderFragment)(cell => cell.AddContent(59, L["Status"])));
         header.CloseComponent();
         header.AddMarkupContent(60, "\r\n            ");
 
         header.OpenComponent<MudTh>(61);
-        header.AddAttribute(62, "ChildContent", (RenderFragment)(cell => cell.AddContent(63, (string)L["Last Sync"])));
+        header.AddAttribute(62, "ChildContent", (RenderFragment)(cell => cell.AddContent(63, L["Last Sync"])));
         header.CloseComponent();
     }
 
@@ -119,7 +119,7 @@ public class Home : PageBase<HomeViewModel>
 
         row.OpenComponent<MudTd>(70);
         row.AddComponentParameter(71, "DataLabel", "LastSyncCount ");
-        row.AddAttribute(72, "ChildContent", (RenderFragment)(cell => cell.AddContent(73, (object)context.LastSyncCount)));
+        row.AddAttribute(72, "ChildContent", (RenderFragment)(cell => cell.AddContent(73, context.LastSyncCount)));
         row.CloseComponent();
         row.AddMarkupContent(74, "\r\n            ");
 
@@ -145,7 +145,7 @@ public class Home : PageBase<HomeViewModel>
 
         row.OpenComponent<MudTd>(85);
         row.AddComponentParameter(86, "DataLabel", "LastSyncAt");
-        row.AddAttribute(87, "ChildContent", (RenderFragment)(cell => cell.AddContent(88, (object)context.LastSyncAt.ToLocalTime())));
+        row.AddAttribute(87, "ChildContent", (RenderFragment)(cell => cell.AddContent(88, context.LastSyncAt.ToLocalTime())));
         row.CloseComponent();
     }
 }

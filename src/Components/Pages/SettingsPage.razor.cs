@@ -68,7 +68,7 @@ public class SettingsPage : PageBase<SettingsViewModel>
             activator.OpenComponent<MudButton>(4);
             activator.AddComponentParameter(5, "Variant", Variant.Outlined);
             activator.AddComponentParameter(6, "StartIcon", Icons.Material.Filled.UploadFile);
-            activator.AddAttribute(7, "ChildContent", (RenderFragment)(button => button.AddContent(8, (string)L["Upload .ionapi file"])));
+            activator.AddAttribute(7, "ChildContent", (RenderFragment)(button => button.AddContent(8, L["Upload .ionapi file"])));
             activator.CloseComponent();
         }));
         builder.CloseComponent();
@@ -84,7 +84,7 @@ public class SettingsPage : PageBase<SettingsViewModel>
         {
             builder.OpenComponent<MudAlert>(30);
             builder.AddComponentParameter(31, "Severity", Severity.Warning);
-            builder.AddAttribute(32, "ChildContent", (RenderFragment)(alert => alert.AddContent(33, (string)L["The .ionapi file holds no client credentials"])));
+            builder.AddAttribute(32, "ChildContent", (RenderFragment)(alert => alert.AddContent(33, L["The .ionapi file holds no client credentials"])));
             builder.CloseComponent();
         }
 
@@ -107,7 +107,7 @@ public class SettingsPage : PageBase<SettingsViewModel>
             foreach (var title in new[] { "Tablename", "Table Data", "Audit Data", "Last Changed", "Delete Data Lake Files", "After Days", "Deleted", "" })
             {
                 header.OpenComponent<MudTh>(16);
-                header.AddAttribute(17, "ChildContent", (RenderFragment)(cell => cell.AddContent(18, title == "" ? "" : (string)L[title])));
+                header.AddAttribute(17, "ChildContent", (RenderFragment)(cell => cell.AddContent(18, title == "" ? "" : L[title])));
                 header.CloseComponent();
             }
         }));

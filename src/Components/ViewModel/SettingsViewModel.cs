@@ -207,9 +207,7 @@ public class SettingsViewModel(
         };
 
         var options = new JsonSerializerOptions { WriteIndented = true };
-        var jsonStringWithComments = JsonSerializer.Serialize(jsonSettings, options);
-
-        File.WriteAllText(jsonFilePath, jsonStringWithComments);
+        File.WriteAllText(jsonFilePath, JsonSerializer.Serialize(jsonSettings, options));
     }
 
     public async Task UploadFile(IBrowserFile file)
@@ -317,7 +315,7 @@ public class SettingsViewModel(
                 await _DataLakeService.SetServiceState(true, true);
 
             var dbTables = await _DataContext.GetDataTables();
-            var joined = dbTables
+            dbTables
                 .Join(DataTables ?? [], l => l.Name, r => r.Name, (l, r) => { r.DataRead = l.DataRead; return true; }).ToArray();
 
             _Logger.Log(LogLevel.None, "Settings changed:\n{Settings}", JsonSerializer.Serialize(dbTables.Where(c => c.ActivateAuditdata || c.ActivateTabledata)));
@@ -411,8 +409,7 @@ public class SettingsViewModel(
             if (!isPaused)
                 await _DataLakeService.SetServiceState(true, true);
 
-            var context2 = _DataContext.Clone();
-            await context2.DropDataTable(context);
+            await _DataContext.Clone().DropDataTable(context);
             _SnackbarService.Add(L["Datatables dropped"], Severity.Success);
 
         }
