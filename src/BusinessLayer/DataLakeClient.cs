@@ -214,11 +214,11 @@ namespace jalmevio.BusinessLayer
                         throw new Exception("Invalid document date");
 
 
-                    HttpRequestMessage request2 = new HttpRequestMessage(HttpMethod.Get, GetUrl(_Settings.DataLake, $"dataobjects/{document.dl_id}"));
-                    request2.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await GetToken());
-                    request2.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("defalte"));
+                    HttpRequestMessage documentRequest = new HttpRequestMessage(HttpMethod.Get, GetUrl(_Settings.DataLake, $"dataobjects/{document.dl_id}"));
+                    documentRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await GetToken());
+                    documentRequest.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("defalte"));
 
-                    HttpResponseMessage responseObject = await _HttpClient.SendAsync(request2, _CancellationTokenSource.Token);
+                    HttpResponseMessage responseObject = await _HttpClient.SendAsync(documentRequest, _CancellationTokenSource.Token);
                     responseObject.EnsureSuccessStatusCode();
 
                     using (Stream responseStream = await responseObject.Content.ReadAsStreamAsync(_CancellationTokenSource.Token))

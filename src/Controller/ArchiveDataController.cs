@@ -85,8 +85,8 @@ namespace jalmevio.Controller
                     anchor.Col2 = i + 5;
                     anchor.Row1 = 0;
                     anchor.Row2 = 5;
-                    var comment1 = drawing.CreateCellComment(anchor);
-                    comment1.String = workbook.GetCreationHelper().CreateRichTextString(comment + "\n" + string.Join("\n", (col?.EnumValues.Select(e => $"{e.Key} = {e.Value}")) ?? Array.Empty<string>()));
+                    var cellComment = drawing.CreateCellComment(anchor);
+                    cellComment.String = workbook.GetCreationHelper().CreateRichTextString(comment + "\n" + string.Join("\n", (col?.EnumValues.Select(e => $"{e.Key} = {e.Value}")) ?? Array.Empty<string>()));
                 }
                 // create data rows
                 for (int j = 0; j < data.Count; j++) // for each row in result

@@ -234,13 +234,13 @@ namespace jalmevio.Data
             if (orig == null)
                 throw new ArgumentNullException(nameof(orig));
 
-            var addidionalColumns = ColumnsIncluded.Where(s => !orig.ColumnsIncluded.Any(d => s.Name == d.Name)).ToArray();
+            var additionalColumns = ColumnsIncluded.Where(s => !orig.ColumnsIncluded.Any(d => s.Name == d.Name)).ToArray();
             var dropColumns = orig.ColumnsIncluded.Where(s => !ColumnsIncluded.Any(d => s.Name == d.Name)).ToArray();
             var alterColumns = orig.ColumnsIncluded
                 .Join(ColumnsIncluded, d => d.Name, s => s.Name, (s, d) => new { s, d })
                 .Where(j => j.s.Type != j.d.Type || j.s.IsNullable != j.d.IsNullable || j.s.MaxLength != j.d.MaxLength).Select(j => j.d).ToArray();
 
-            return DBStatements.ModifyTable(dbtype, TableName, addidionalColumns, alterColumns, dropColumns);
+            return DBStatements.ModifyTable(dbtype, TableName, additionalColumns, alterColumns, dropColumns);
         }
 
         public void CreateInsertCommand(enmDBType dbtype, System.Data.Common.DbConnection dbConnection, System.Data.Common.DbTransaction tx, Data.DataTable table, Microsoft.Extensions.Logging.ILogger logger)

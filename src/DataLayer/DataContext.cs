@@ -17,13 +17,11 @@ namespace jalmevio.DataLayer
         private string _ConnectionString;
         private readonly TableEntity _TableToCreate;
         private Dictionary<string, (DateTime validuntil, SettingEntity? value)> _Cache = [];
-        private TableEntity[]? _TableEntity;
+        private TableEntity[]? _TableEntities;
         private System.Data.Common.DbTransaction? _TableTransaction = null;
         private System.Data.Common.DbConnection _DbConnection;
         private readonly SemaphoreSlim _DbSemaphore = new(1), _DbSettingsSemaphore = new(1), _QuerySemaphore = new(1);
         private bool _Connected;
-        
-        private Guid id = Guid.NewGuid();
         
         public DataContext(ILogger<DataContext> logger, IConfiguration configuration, enmDBType? dbtype = null, string? connectionString = null, TableEntity? tableToCreate = null)
         {
@@ -282,20 +280,20 @@ namespace jalmevio.DataLayer
                 }
                 using var dsfinal = new DataContext(_Logger, _Configuration, _DBType, _ConnectionString);
                 await dsfinal._DbConnection.OpenAsync();
-                var tables = new TableEntity.Column[]{
+                var settingsColumns = new TableEntity.Column[]{
                     new (){ Name = "Name", Type = TableEntity.ColumnType.String, MaxLength=255, IsPrimaryKey = true, IsNullable = false },
                     new (){ Name = "Value", Type = TableEntity.ColumnType.String, MaxLength=int.MaxValue, IsNullable = false },
                     new (){ Name = "Created", Type = TableEntity.ColumnType.DateTime, IsNullable = false },
                     new (){ Name = "Modified", Type = TableEntity.ColumnType.DateTime, IsNullable = true },
                 };
-                var log = new TableEntity.Column[]{
+                var loggingColumns = new TableEntity.Column[]{
                     new (){ Name = "ID", Type = TableEntity.ColumnType.Integer, IsIdentity = true, IsPrimaryKey = true , IsNullable = false },
                     new (){ Name = "Created", Type = TableEntity.ColumnType.DateTime, IsNullable = false },
                     new (){ Name = "Module", Type = TableEntity.ColumnType.String, MaxLength=250, IsNullable = false },
                     new (){ Name = "Severity", Type = TableEntity.ColumnType.String, MaxLength=50, IsNullable = false },
                     new (){ Name = "Message", Type = TableEntity.ColumnType.String, MaxLength=int.MaxValue, IsNullable = false },
                 };
-                await dsfinal.ExecuteNonQuery(DBStatements.CreateTableIfNotExists("Settings", tables, _DBType) + ";\n" + DBStatements.CreateTableIfNotExists("Logging", log, _DBType), null, false);
+                await dsfinal.ExecuteNonQuery(DBStatements.CreateTableIfNotExists("Settings", settingsColumns, _DBType) + ";\n" + DBStatements.CreateTableIfNotExists("Logging", loggingColumns, _DBType), null, false);
                 dsfinal.Dispose();
             }
             catch (Exception ex)
@@ -712,7 +710,7 @@ namespace jalmevio.DataLayer
             {
                 return;
             }
-            // Archive
+            // Table data
             if (table.ActivateTabledata)
             {
 
@@ -801,7 +799,7 @@ namespace jalmevio.DataLayer
 
         public async Task<bool> BeginTransaction(DataTable table)
         {
-            TableEntity? t1 = null, t2 = null;
+            TableEntity? tableEntity = null, archiveEntity = null;
             if (table.ActivateTabledata)
             {
                 var tn = TableEntity.GetTableName(table.Name, false);
@@ -811,8 +809,8 @@ namespace jalmevio.DataLayer
                     _Logger.LogError("Table " + tn + " Archive not found in settings");
                     return false;
                 }
-                t1 = JsonSerializer.Deserialize<TableEntity>(s);
-                if (t1 == null)
+                tableEntity = JsonSerializer.Deserialize<TableEntity>(s);
+                if (tableEntity == null)
                 {
                     _Logger.LogError("Table " + tn + " Archive couldn't be deserialized");
                     return false;
@@ -827,25 +825,25 @@ namespace jalmevio.DataLayer
                     _Logger.LogError("Table " + tn + " Archive not found in settings");
                     return false;
                 }
-                t2 = JsonSerializer.Deserialize<TableEntity>(s);
-                if (t2 == null)
+                archiveEntity = JsonSerializer.Deserialize<TableEntity>(s);
+                if (archiveEntity == null)
                 {
                     _Logger.LogError("Table " + tn + " Archive couldn't be deserialized");
                     return false;
                 }
             }
             _TableTransaction = await _DbConnection.BeginTransactionAsync();
-            _TableEntity = [.. new TableEntity?[] { t1, t2 }.Where(t=> t!= null).Select(t=> t!)];
-            t1?.CreateInsertCommand(_DBType, _DbConnection, _TableTransaction, table, _Logger);
-            t2?.CreateInsertCommand(_DBType, _DbConnection, _TableTransaction, table, _Logger);
+            _TableEntities = [.. new TableEntity?[] { tableEntity, archiveEntity }.Where(t=> t!= null).Select(t=> t!)];
+            tableEntity?.CreateInsertCommand(_DBType, _DbConnection, _TableTransaction, table, _Logger);
+            archiveEntity?.CreateInsertCommand(_DBType, _DbConnection, _TableTransaction, table, _Logger);
             return true;
         }
 
         public async Task AddData(string data)
         {
-            if (_TableEntity == null)
+            if (_TableEntities == null)
                 return;
-            foreach (var t in _TableEntity)
+            foreach (var t in _TableEntities)
             {
                 await t.InsertData(data);
             }

@@ -339,13 +339,13 @@ public class SettingsViewModel(
         }
     }
 
-    public async Task StartExcludeSelection(DataTable context)
+    public async Task StartExcludeSelection(DataTable table)
     {
         var options = new DialogOptions { CloseOnEscapeKey = true };
         var parameters = new DialogParameters<ColumnExclusionDialog>
         {
-            { x => x.DataTable, context },
-            { x => x.TableEntity, new TableEntity(context, await _DlClient.LoadSchema(context.Name) ?? new(), true) }
+            { x => x.DataTable, table },
+            { x => x.TableEntity, new TableEntity(table, await _DlClient.LoadSchema(table.Name) ?? new(), true) }
         };
 
         var dialog = await _DialogService.ShowAsync<ColumnExclusionDialog>(null, parameters, options);
@@ -353,13 +353,13 @@ public class SettingsViewModel(
 
         if (result?.Canceled == false)
         {
-            context.AuditdataExcludes = (result.Data as string[]) ?? [];
+            table.AuditdataExcludes = (result.Data as string[]) ?? [];
         }
     }
 
-    public async Task DeleteDataLakeFiles(DataTable context)
+    public async Task DeleteDataLakeFiles(DataTable table)
     {
-        if (context.ActivateAuditdata || context.ActivateTabledata)
+        if (table.ActivateAuditdata || table.ActivateTabledata)
         {
             _SnackbarService.Add(L["ValidationInaktiveSync"], Severity.Error);
             return;
@@ -376,7 +376,7 @@ public class SettingsViewModel(
             if (!isPaused)
                 await _DataLakeService.SetServiceState(true, true);
 
-            await _DataLakeService.DeleteDataLakeFiles(context);
+            await _DataLakeService.DeleteDataLakeFiles(table);
             _SnackbarService.Add(L["Datalake Files dropped"], Severity.Success);
         }
         catch (Exception ex)
@@ -390,9 +390,9 @@ public class SettingsViewModel(
         }
     }
 
-    public async Task DeleteDatatables(DataTable context)
+    public async Task DeleteDatatables(DataTable table)
     {
-        if (context.ActivateAuditdata || context.ActivateTabledata)
+        if (table.ActivateAuditdata || table.ActivateTabledata)
         {
             _SnackbarService.Add(L["ValidationInaktiveSync"], Severity.Error);
             return;
@@ -409,7 +409,7 @@ public class SettingsViewModel(
             if (!isPaused)
                 await _DataLakeService.SetServiceState(true, true);
 
-            await _DataContext.Clone().DropDataTable(context);
+            await _DataContext.Clone().DropDataTable(table);
             _SnackbarService.Add(L["Datatables dropped"], Severity.Success);
 
         }
